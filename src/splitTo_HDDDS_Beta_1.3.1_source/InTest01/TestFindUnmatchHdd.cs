@@ -1,0 +1,164 @@
+using System;
+using System.Text;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Diagnostics;
+using System.Threading;
+using System.Collections.Generic;
+using System.Collections;
+
+namespace SplitToHDDDS
+{
+    public class TestFindUnmatchHdd
+    {
+        [StructLayout(LayoutKind.Sequential)]
+        public struct ThreadParam
+        {
+            public TestToCrnAndDDS This;
+            public ManualResetEvent mrEvent;
+            public int index;
+        }
+
+        public static List<ManualResetEvent> m_lsManualEvents;
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexGetDDSInfo")]
+        public static extern int DXTexGetDDSInfo(string strDDSFile, ref UInt32 nFormat, ref UInt32 nMipmaps, ref UInt32 nWidth, ref UInt32 nHeight);
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexGetDDSMetaData")]
+        public static extern int DXTexGetDDSMetaData(string strDDSFile, ref TexMetadata metaData);
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexGetCrnMetaData")]
+        public static extern int DXTexGetCrnMetaData(string strCrnFile, ref TexMetadata metaData);
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexSaveAs")]
+        public static extern int DXTexSaveAs(string strDDSFile, string strOutputFile, UInt32 nFlag, UInt32 nMinSize, UInt32 nMaxSize, bool bCrunch, int nCrunchQuality);
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexSaveAsJMip")]
+        public static extern int DXTexSaveAsJMip(string strInDDSFile, string strOutJMipFile, int nQuality, bool bMipmap, float fScale);
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexSaveAsUsingMips")]
+        public static extern int DXTexSaveAsUsingMips(string strInDDSFile, string strOutJMipFile, UInt32 nFlag, UInt32 nMinSize, UInt32 nMaxSize, bool bCrunch, int nCrunchQuality);
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexSaveTgaAsDDS")]
+        public static extern int DXTexSaveTgaAsDDS(string strTga, string strOutDDS, int nFormat, float fScale, bool bGenMipmaps, bool bCrunch, int nCrunchQuality);
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexIs3D_or_Cube")]
+        public static extern int DXTexIs3D_or_Cube(string strInDDSFile);
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexDecompressDDS")]
+        public static extern int DXTexDecompressDDS(string strInDDSFile, int nTargetFormat);
+        [DllImport("DXTexWrap.dll", EntryPoint = "FormatAsNormal")]
+        public static extern bool FormatAsNormal(string strDDSFile, int eFormat);
+
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexIsDxt1_or_Dxt1a")]
+        public static extern bool DXTexIsDxt1_or_Dxt1a(string strDDSFile);
+
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexIsAlmostAllOpaqueDxt1")]
+        public static extern bool DXTexIsAlmostAllOpaqueDxt1(string strDDSFile, float fRatioTolerable);
+
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexIsTgaRle")]
+        public static extern bool DXTexIsTgaRle(string strTgaFile);
+
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexResaveTga")]
+        public static extern int DXTexResaveTga(string strTgaFile);
+
+        [DllImport("DXTexWrap.dll", EntryPoint = "DXTexIsTgaAllOpaque")]
+        public static extern bool DXTexIsTgaAllOpaque(string strTgaFile);
+
+        static string EXT_NAME = ".dds";
+        static int CRN_QUALITY = 0;
+        static bool bBackToDDS = true;
+        static int THREAD_NUM = 8;
+        static FileInfo[] m_files = null;
+
+        static string m_LogFile = ".\\log.txt";
+        static object m_oLockLog = new object();
+
+        public static bool Do()
+        {
+            Hashtable ht = new Hashtable();
+            using (StreamReader sr = new StreamReader("F:\\PAK_v4\\pakv4_tools\\JX3Tool\\billboard.txt", Encoding.GetEncoding("gb2312")))
+            {
+                string[] strLines = sr.ReadToEnd().Split(new string[]{"\r\n"},StringSplitOptions.RemoveEmptyEntries);
+                string[] strExtName = new string[] { ".dds", ".dds_0", ".hdd1", ".hdd1_0", ".hdd2", ".hdd2_0", ".hdd3", ".hdd3_0", ".hdd4", ".hdd4_0", ".hdd5", ".hdd5_0", ".hdd6", ".hdd6_0", ".hdd7", ".hdd7_0", ".hdd8", ".hdd8_0" };
+                int posInStrEx = 0;
+                string preFile = "";
+                foreach (string oneline in strLines)
+                {
+                    int nExtPos = oneline.LastIndexOf('.');
+                    if (nExtPos >= 0)
+                    {
+                        string file = oneline.Substring(0, nExtPos);
+                        string ex = oneline.Substring(nExtPos);
+                        string file1 = file + ".dds";
+                        if (file == preFile)
+                        {
+                            posInStrEx++;
+                        }
+                        else
+                        {
+                            posInStrEx = 0;
+                            preFile = file;
+                        }
+                        if (ex != strExtName[posInStrEx])
+                        {
+                            if (!ht.ContainsKey(file1))
+                            {
+                                ht[file1] = true;
+                            }
+                        }
+                    }
+                }
+                sr.Close();
+            }
+            using (StreamWriter sw = new StreamWriter("F:\\PAK_v4\\pakv4_tools\\JX3Tool\\billboard_filtered.txt", false, Encoding.GetEncoding("gb2312")))
+            {
+                foreach (DictionaryEntry item in ht)
+                {
+                    sw.WriteLine(item.Key.ToString());
+                }
+            }
+
+            return true;
+
+        }
+
+        static bool CopyFile(string sourceFileName, string destFileName)//复制文件
+        {
+            bool bResult = true;
+            try
+            {
+                string destDir = System.IO.Path.GetDirectoryName(destFileName);
+                if (!System.IO.Directory.Exists(destDir))
+                {
+                    System.IO.Directory.CreateDirectory(destDir);
+                }
+                System.IO.File.Copy(sourceFileName, destFileName, true);
+                Console.WriteLine(" copied file : " + destFileName);
+            }
+            catch
+            {
+                Console.WriteLine(" copy file failed : " + destFileName);
+                bResult = false;
+            }
+            return bResult;
+        }
+
+        static bool DoExe(string exePath, string strArgument)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(exePath);
+            psi.Arguments = strArgument;
+            psi.RedirectStandardOutput = false;
+            psi.UseShellExecute = false;
+            psi.CreateNoWindow = true;
+            Process p = Process.Start(psi);
+            p.WaitForExit();
+            LOG("exit:" + p.ExitCode.ToString() + " " + exePath + " " + strArgument);
+            return true;
+        }
+
+        static void LOG(string strErr)
+        {
+            lock (m_oLockLog)
+            {
+                Console.WriteLine(strErr);
+                
+                using (StreamWriter sw = new StreamWriter(m_LogFile, true, Encoding.GetEncoding("gb2312")))
+                {
+                    sw.WriteLine(strErr);
+                }
+            }            
+        }
+    }
+}
