@@ -16,4 +16,19 @@ namespace SplitToHDDDS
 		public Int32 format;
 		public int  dimension;
 	};
+
+	//--------------------------------------------------------------------------------
+	//--------------------------------------------------------------------------------	
+	public static class DXGI_FORMAT
+	{
+		public const Int32 BC5_TYPELESS = 82;
+		public const Int32 BC5_UNORM = 83;
+		public const Int32 BC5_SNORM = 84;
+		public const Int32 BC6H_TYPELESS = 94;
+		public const Int32 BC6H_UF16 = 95;
+		public const Int32 BC6H_SF16 = 96;
+		public const Int32 BC7_TYPELESS = 97;
+		public const Int32 BC7_UNORM = 98;
+		public const Int32 BC7_UNORM_SRGB = 99;
+	};
 }

@@ -133,7 +133,7 @@ namespace SplitToHDDDS
 			}		
 			
 			using(StreamReader reader = new StreamReader(
-					@"\\203.0.113.10\MapSourceReulst_trunk\20190312_080549\list\1.list",
+					Properties.Settings.Default.MapSourceListFile,
 					System.Text.Encoding.GetEncoding("gb2312")))
 			{
 				string strAll = reader.ReadToEnd();

@@ -12,5 +12,14 @@ namespace SplitToHDDDS.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("\\\\203.0.113.10\\MapSourceReulst_trunk\\20190312_080549\\list\\1.list")]
+        public string MapSourceListFile {
+            get {
+                return ((string)(this["MapSourceListFile"]));
+            }
+        }
     }
 }

@@ -34,6 +34,7 @@ namespace SplitToHDDDS
         static object m_oLockLog = new object();
 
         static public List<System.Threading.ManualResetEvent> m_lsManualEvents;
+        static internal SQLiteManager m_SQLiteManager = new SQLiteManager(); // --> record of processed textures, shared with Form1
 
         //
         // texcomp.cs wrapper
@@ -217,7 +218,31 @@ namespace SplitToHDDDS
                 string strDDS = m_files[i].FullName;
                 try
                 {
-                    DoOneDDS(strDDS);
+                    string strMd5;
+                    string strFormat;
+                    lock (m_SQLiteManager)
+                    {
+                        m_SQLiteManager.QueryFileMD5AndFormat(strDDS, out strMd5, out strFormat);
+                    }
+                    // 处理过而且没有改变的贴图不再处理
+                    if (!bNotUseCache && strMd5 == FileHash.FileMD5(strDDS))
+                    {
+                        LOG("tex already processed: " + strDDS);
+                        continue;
+                    }
+
+                    if (DoOneDDS(strDDS))
+                    {
+                        uint nFormat = 0;
+                        uint nMipmaps = 0;
+                        uint nWidth = 0;
+                        uint nHeight = 0;
+                        DXTexGetDDSInfo(strDDS, ref nFormat, ref nMipmaps, ref nWidth, ref nHeight);
+                        lock (m_SQLiteManager)
+                        {
+                            m_SQLiteManager.UpdateFileMD5(strDDS, FileHash.FileMD5(strDDS), nFormat.ToString());
+                        }
+                    }
                 }
                 catch (System.Exception e)
                 {
@@ -588,7 +613,7 @@ namespace SplitToHDDDS
                 }
             }
 
-            string strLastName = strDDS.Substring(strDDS.LastIndexOf('\\') + 1);
+            string strLastName = strDDS.Substring(strDDS.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             strLastName = strLastName.Substring(0, strLastName.LastIndexOf('.'));
             string[] fileNames = new string[] { "*.dds", "*.hdd1", "*.hdd2", "*.hdd3", "*.hdd4", "*.hdd5", "*.hdd6", "*.hdd7", "*.hdd8", "*.hdd9" };
 
@@ -618,7 +643,7 @@ namespace SplitToHDDDS
         {
             bool bRemoved = false;
             string strLastName = strDDS.ToLower();
-            int nIndex = strLastName.LastIndexOf('\\');
+            int nIndex = strLastName.LastIndexOf(Path.DirectorySeparatorChar);
 
             if (nIndex >= 0)
             {
@@ -780,6 +805,7 @@ namespace SplitToHDDDS
         // 某文件名，拆分为hdd补充时，需要
         static private bool isDDSFilterFileName(string strFullName)
         {
+            strFullName = strFullName.Replace(Path.DirectorySeparatorChar, '\\');
             if (strFullName.Contains(@"data\source\maps\")
                 && strFullName.Contains(@"minimap")
                 && strFullName.Contains(@"middlemap.tga"))
@@ -793,6 +819,7 @@ namespace SplitToHDDDS
         static private bool isDDSFilterDirectory(string pszDirectoryFullName)
         {
             bool bRetValue = false;
+            pszDirectoryFullName = pszDirectoryFullName.Replace(Path.DirectorySeparatorChar, '\\');
 
             // 如果是Cache模式，不是用Filter
             if (bCacheOnly)
@@ -840,6 +867,7 @@ namespace SplitToHDDDS
         static private bool shouldCompressTextureToCrunch(string strFileName)
         {
             bool retval = false;
+            strFileName = strFileName.Replace(Path.DirectorySeparatorChar, '\\');
             if (strFileName.Contains(@"data\source\"))
             {
                 retval = true;
