@@ -250,13 +250,13 @@ int DXTexSaveAsUsingMips(const char *strInDDSFile, const char *strOutJMipFile, u
     FILE *f = nCount ? fopen(strOutJMipFile, "wb") : NULL;
     if (f)
     {
-        unsigned char *h = dds.data;
-        wr32(h + 12, nFirstH);
-        wr32(h + 16, nFirstW);
-        wr32(h + 20, BlockBytes(dds.format) ? (uint32_t)LevelSize(&dds, nFirstW, nFirstH) : nFirstW * (dds.bitCount ? dds.bitCount / 8 : 4));
-        wr32(h + 28, nCount);
-        result = fwrite(h, 1, dds.dataOffset, f) == (size_t)dds.dataOffset
-            && fwrite(h + nFirst, 1, nEnd - nFirst, f) == (size_t)(nEnd - nFirst);
+        unsigned char *header = dds.data;
+        wr32(header + 12, nFirstH);
+        wr32(header + 16, nFirstW);
+        wr32(header + 20, BlockBytes(dds.format) ? (uint32_t)LevelSize(&dds, nFirstW, nFirstH) : nFirstW * (dds.bitCount ? dds.bitCount / 8 : 4));
+        wr32(header + 28, nCount);
+        result = fwrite(header, 1, dds.dataOffset, f) == (size_t)dds.dataOffset
+            && fwrite(header + nFirst, 1, nEnd - nFirst, f) == (size_t)(nEnd - nFirst);
         result = (fclose(f) == 0) && result;
     }
     CloseDDS(&dds);
