@@ -92,7 +92,8 @@ namespace SplitToHDDDS.Tests
         [Fact]
         public void DoDir_CacheOnlyWritesIntoTheCacheAlone()
         {
-            string strTex = Path.Combine(m_strTree, "t.dds");
+            string strItem = Path.Combine(m_strTree, "data", "source", "item");
+            string strTex = Path.Combine(strItem, "t.dds");
             byte[] original = MakeDds(strTex, "DXT1", 256, 256, 9);
 
             Assert.True(new SplitterConsole().DoDir(m_strCache, m_strTree, true, false));
@@ -100,6 +101,10 @@ namespace SplitToHDDDS.Tests
             Assert.Equal(new[] { strTex }, Directory.GetFiles(m_strTree, "*", SearchOption.AllDirectories));
             Assert.Equal(original, File.ReadAllBytes(strTex));
             AssertSplit(Path.Combine(m_strCache, FileHash.FileMD5(strTex)));
+
+            // not recorded: a normal split then splits the folder, from the cache
+            new SplitterConsole().DoDir(m_strCache, m_strTree, false, false);
+            AssertSplit(strItem);
         }
 
         [Fact]

@@ -231,7 +231,7 @@ namespace SplitToHDDDS
                         continue;
                     }
 
-                    if (DoOneDDS(strDDS))
+                    if (DoOneDDS(strDDS) && !bCacheOnly)
                     {
                         uint nFormat = 0;
                         uint nMipmaps = 0;
