@@ -12,7 +12,7 @@ namespace SplitToHDDDS
             string result = string.Empty;  
 	        try
             { 
-                FileStream fileStreamEx = new FileStream(strFile, FileMode.Open);
+                FileStream fileStreamEx = new FileStream(strFile, FileMode.Open, FileAccess.Read);
                 MD5CryptoServiceProvider mD5CryptoServiceProviderEx = new MD5CryptoServiceProvider();
                 byte[] bArray = mD5CryptoServiceProviderEx.ComputeHash(fileStreamEx);
                 fileStreamEx.Close();

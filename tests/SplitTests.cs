@@ -20,7 +20,7 @@ namespace SplitToHDDDS.Tests
 
         public SplitTests()
         {
-            File.WriteAllText("no_crunch.list", "");
+            File.WriteAllText("no_crunch.list", "keep\r\n"); // read once a run: the same list for every test
             m_strTree = Path.Combine(m_strDir, "tree");
             m_strCache = Path.Combine(m_strDir, "cache");
         }
@@ -87,6 +87,42 @@ namespace SplitToHDDDS.Tests
             Assert.Equal("from cache", File.ReadAllText(Path.Combine(strBaked, "t.hdd1")));
             Assert.Equal(6, Directory.GetFiles(strBaked).Length);
             Assert.DoesNotContain("RemoveOldHddsFromCache64Dir", File.ReadAllText(@".\log.txt"));
+
+            // an upper-case extension (Windows' file search hands it on): the levels go to files of their own
+            string strUpper = Path.Combine(m_strTree, "data", "source", "upper");
+            MakeDds(Path.Combine(strUpper, "u.DDS"), "DXT1", 256, 256, 9);
+            MakeDds(Path.Combine(strUpper, "v.DDS"), "DXT1", 256, 256, 1);
+            Assert.True(SplitterConsole.DoOneDDS(Path.Combine(strUpper, "u.DDS")));
+            Assert.True(SplitterConsole.DoOneDDS(Path.Combine(strUpper, "v.DDS")));
+            Assert.Equal(new[] { "u.DDS", "u.DDS_0", "u.hdd1", "u.hdd1_0", "u.hdd2", "u.hdd2_0", "v.DDS", "v.DDS_0" },
+                Directory.GetFiles(strUpper).Select(Path.GetFileName).OrderBy(s => s, System.StringComparer.Ordinal));
+            Assert.Equal(64u, System.BitConverter.ToUInt32(File.ReadAllBytes(Path.Combine(strUpper, "u.DDS")), 16));
+        }
+
+        [Fact]
+        public void DoDir_CopiesATextureOfTheNoCrunchListToTheCacheAndRecordsIt()
+        {
+            string strTex = Path.Combine(m_strTree, "data", "source", "item", "keep", "k.dds");
+            byte[] original = MakeDds(strTex, "DXT1", 256, 256, 9);
+            string strMd5 = FileHash.FileMD5(strTex);
+
+            new SplitterConsole().DoDir(m_strCache, m_strTree, false, false);
+
+            Assert.Equal(new[] { strTex }, Directory.GetFiles(m_strTree, "*", SearchOption.AllDirectories));
+            Assert.Equal(original, File.ReadAllBytes(Path.Combine(m_strCache, strMd5, "k.dds")));
+            string strRecordMd5, strFormat;
+            SplitterConsole.m_SQLiteManager.QueryFileMD5AndFormat(strTex, out strRecordMd5, out strFormat);
+            Assert.Equal(strMd5, strRecordMd5);
+        }
+
+        [Fact]
+        public void FileMD5_HashesAFileThatIsHeldOpenForReading()
+        {
+            File.WriteAllText("a.txt", "abc");
+            using (new FileStream("a.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal("900150983cd24fb0d6963f7d28e17f72", FileHash.FileMD5("a.txt"));
+            }
         }
 
         [Fact]

@@ -353,9 +353,8 @@ namespace SplitToHDDDS
                     {
                         Directory.CreateDirectory(strDirSrcCache);
                     }
-
-                    strNewDDSFile = strNewDDSFile.Replace(file.Directory.FullName, strDirSrcCache);
                 }
+                strNewDDSFile = strNewDDSFile.Replace(file.Directory.FullName, strDirSrcCache);
 
                 DirectoryInfo dirInfo = new DirectoryInfo(strDirSrcCache);
                 foreach (var f in dirInfo.GetFiles())
@@ -388,7 +387,7 @@ namespace SplitToHDDDS
                     nMaxSideLen = _next_power_of_2(nMaxSideLen);
 
                     // LOD0
-                    string strNewDDSFile = strDDS.Replace(".dds", ".dds_0");
+                    string strNewDDSFile = strDDS + "_0";
                     if (bCacheOnly)
                         strNewDDSFile = strNewDDSFile.Replace(file.Directory.FullName, strDirSrcCache);
                     result = DXTexSaveAs(strDDS, strNewDDSFile, 0, nMaxSideLen, nMaxSideLen, bThisCrunch, CRUNCH_QUALITY_0);
@@ -430,7 +429,7 @@ namespace SplitToHDDDS
                 {
                     index++;
                     strNewDDSFile = strDDS;
-                    strNewDDSFile = strNewDDSFile.Replace(".dds", ".hdd" + index.ToString());
+                    strNewDDSFile = Path.ChangeExtension(strNewDDSFile, ".hdd" + index.ToString());
                 }
 
                 string strDirSrcCache = System.IO.Path.Combine(DstCacheDir, md5);
