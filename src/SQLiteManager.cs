@@ -49,10 +49,10 @@ namespace SplitToHDDDS
             bool result = false;
             string sql = "select * from sqlite_master where [type]='table' and [name]='filerecord'"; 
             SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
-            DataSet fs = new DataSet();
-            new SQLiteDataAdapter(command).Fill(fs);
+            DataSet ds = new DataSet();
+            new SQLiteDataAdapter(command).Fill(ds);
             
-            if (fs.Tables[0].Rows.Count > 0)
+            if (ds.Tables[0].Rows.Count > 0)
             {
                 result = true;
             }

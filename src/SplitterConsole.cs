@@ -99,25 +99,25 @@ namespace SplitToHDDDS
                             string lowerfile = line.ToLower().Replace('/', '\\');
 
                             string fullname = System.IO.Path.Combine(@"F:\J3_head\sword3-products\trunk\client", lowerfile);
-                            string fullName = lowerfile.Substring(lowerfile.LastIndexOf('\\') + 1);
-                            DirectoryInfo dirlog = new DirectoryInfo(fullname.Substring(0, fullname.LastIndexOf('\\')));
-                            if (dirlog.Exists)
+                            string fileName = lowerfile.Substring(lowerfile.LastIndexOf('\\') + 1);
+                            DirectoryInfo dir = new DirectoryInfo(fullname.Substring(0, fullname.LastIndexOf('\\')));
+                            if (dir.Exists)
                             {
-                                FileInfo[] files = dirlog.GetFiles(fullName);
+                                FileInfo[] files = dir.GetFiles(fileName);
                                 if (files.Length == 1)
                                 {
                                     FileInfo file = files[0];
                                     if (file.Exists)
                                     {
                                         lowerfile = file.FullName.Substring(file.FullName.IndexOf("client") + 7);
-                                        string root = System.IO.Path.Combine(@"F:\PAK_v4\pakv4_tools\JX3Tool\client", lowerfile);
-                                        CopyFile(file.FullName, root);
+                                        string destfile = System.IO.Path.Combine(@"F:\PAK_v4\pakv4_tools\JX3Tool\client", lowerfile);
+                                        CopyFile(file.FullName, destfile);
 
                                         uint nFormat = 0;
                                         uint nMipmaps = 0;
                                         uint nWidth = 0;
                                         uint nHeight = 0;
-                                        if (DXTexGetDDSInfo(root, ref nFormat, ref nMipmaps, ref nWidth, ref nHeight) == 1)
+                                        if (DXTexGetDDSInfo(destfile, ref nFormat, ref nMipmaps, ref nWidth, ref nHeight) == 1)
                                         {
                                             int hdd = (int)Math.Log(_next_power_of_2((uint)Math.Max(nWidth, nHeight)), 2);
                                             if (hdd >= 5)
@@ -518,9 +518,9 @@ namespace SplitToHDDDS
 
             using (FileStream fs = fi.OpenRead())
             {
-                int temp2 = fs.ReadByte(); //H
-                int temp1 = fs.ReadByte(); //x
-                if (temp2 == 'H' && temp1 == 'x')
+                int nFirstByte = fs.ReadByte(); //H
+                int nSecondByte = fs.ReadByte(); //x
+                if (nFirstByte == 'H' && nSecondByte == 'x')
                 {// Magic Value of crn : Hx
                     return true;
                 }
@@ -566,9 +566,9 @@ namespace SplitToHDDDS
                     bool bUsedCache = false;
                     foreach (var f in files)
                     {
-                        string fileLowerName = file.Name.Replace(file.Extension, "");
+                        string fileName = file.Name.Replace(file.Extension, "");
                         string cacheFileName = f.Name.Replace(f.Extension, "");
-                        if (fileLowerName.ToLower() == cacheFileName.ToLower())
+                        if (fileName.ToLower() == cacheFileName.ToLower())
                         {
                             string destPath = System.IO.Path.Combine(file.Directory.FullName, f.Name);
 
@@ -618,17 +618,17 @@ namespace SplitToHDDDS
 
             for (int i = 0; i < 2; i++)
             {
-                string crnPreFix = (i == 0 ? "" : "_0");
+                string crnSuffix = (i == 0 ? "" : "_0");
 
                 for (int j = 0; j <= nHddCount; j++)
                 {
-                    if (!File.Exists(System.IO.Path.Combine(strDirCache, strLastName + fileNames[j].Substring(1) + crnPreFix)))
+                    if (!File.Exists(System.IO.Path.Combine(strDirCache, strLastName + fileNames[j].Substring(1) + crnSuffix)))
                     {
                         return false;
                     }
                 }
 
-                if (File.Exists(System.IO.Path.Combine(strDirCache, strLastName + fileNames[nHddCount + 1].Substring(1) + crnPreFix)))
+                if (File.Exists(System.IO.Path.Combine(strDirCache, strLastName + fileNames[nHddCount + 1].Substring(1) + crnSuffix)))
                 {
                     return false;
                 }

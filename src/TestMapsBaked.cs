@@ -143,12 +143,12 @@ namespace SplitToHDDDS
 				strLine = reader.ReadLine();
 				while (!string.IsNullOrEmpty(strLine))
 				{
-					string[] filePath = strLine.Split(new char[] { '\t' });
-					if (filePath.Length >= 2)
+					string[] columns = strLine.Split(new char[] { '\t' });
+					if (columns.Length >= 2)
 					{
-						int id = Convert.ToInt32(filePath[0]);
-						string s_id = filePath[1];
-						string mapName = filePath[2];
+						int id = Convert.ToInt32(columns[0]);
+						string s_id = columns[1];
+						string mapName = columns[2];
 						mapPathTable[mapName] = (s_id);
 					}
 					strLine = reader.ReadLine();

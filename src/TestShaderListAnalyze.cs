@@ -177,14 +177,14 @@ namespace SplitToHDDDS
 					strLine = reader.ReadLine();
 					while (!string.IsNullOrEmpty(strLine))
 					{
-						string[] filePath = strLine.Split(new char[] { '\t' });
-						if (filePath.Length >= 2)
+						string[] columns = strLine.Split(new char[] { '\t' });
+						if (columns.Length >= 2)
 						{
-							uint eMacro = Convert.ToUInt32(filePath[0]);
-							uint dwDynamicMacroKey = Convert.ToUInt32(filePath[1]);
-							uint eLightMode = Convert.ToUInt32(filePath[2]);
-							string defName = filePath[3];
-							string md5 = filePath[4];
+							uint eMacro = Convert.ToUInt32(columns[0]);
+							uint dwDynamicMacroKey = Convert.ToUInt32(columns[1]);
+							uint eLightMode = Convert.ToUInt32(columns[2]);
+							string defName = columns[3];
+							string md5 = columns[4];
 
 							string s = string.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}", 
 								eMacro, StaticMacroToString(eMacro),

@@ -230,14 +230,14 @@ namespace SplitToHDDDS
 			int index = param.index;
 			while (index < m_files.Length)
 			{
-				string strShader = m_files[index].FullName;
+				string strImage = m_files[index].FullName;
 				try
 				{
-					DoOneImage(param.index, strShader);
+					DoOneImage(param.index, strImage);
 				}
 				catch (Exception e)
 				{
-					LOG(string.Format("[error] {0} : {1}", strShader, e.ToString()));
+					LOG(string.Format("[error] {0} : {1}", strImage, e.ToString()));
 				}
 
 				index = index + THREAD_NUM;
