@@ -119,7 +119,7 @@ namespace SplitToHDDDS
                                         uint nHeight = 0;
                                         if (DXTexGetDDSInfo(destfile, ref nFormat, ref nMipmaps, ref nWidth, ref nHeight) == 1)
                                         {
-                                            int hdd = (int)Math.Log(_next_power_of_2((uint)Math.Max(nWidth, nHeight)), 2);
+                                            int hdd = (int)Math.Log(_next_power_of_2(Math.Max(nWidth, nHeight)), 2);
                                             if (hdd >= 5)
                                             {
                                                 hdd = hdd - 5;
@@ -313,8 +313,8 @@ namespace SplitToHDDDS
 
             result = DXTexGetDDSInfo(file.FullName, ref nFormat, ref nMipmaps, ref nWidth, ref nHeight);
             _Check(result, "error DXTexGetDDSInfo:" + strDDS);
-            bRecalcNormal = FormatAsNormal(file.FullName, -1) ? true : false;
-            bCrunch = shouldCompressTextureToCrunch(file.FullName) ? true : false;
+            bRecalcNormal = FormatAsNormal(file.FullName, -1);
+            bCrunch = shouldCompressTextureToCrunch(file.FullName);
 
             // 是否要保留一分hdd在本地目录(Testin)
             if (bKeepDDSAsHDD && !bCacheOnly)
@@ -330,7 +330,7 @@ namespace SplitToHDDDS
 
             // --> consideration
             // 非2幂贴图不处理
-            if (!_is_power_of_2((uint)nWidth) || !_is_power_of_2((uint)nHeight))
+            if (!_is_power_of_2(nWidth) || !_is_power_of_2(nHeight))
             {
                 LOG("tex is not pow of 2: " + strDDS);
                 return true;
@@ -428,8 +428,7 @@ namespace SplitToHDDDS
                 else
                 {
                     index++;
-                    strNewDDSFile = strDDS;
-                    strNewDDSFile = Path.ChangeExtension(strNewDDSFile, ".hdd" + index.ToString());
+                    strNewDDSFile = Path.ChangeExtension(strDDS, ".hdd" + index.ToString());
                 }
 
                 string strDirSrcCache = System.IO.Path.Combine(DstCacheDir, md5);
@@ -455,7 +454,7 @@ namespace SplitToHDDDS
                     }
 
                     // 计算crncfile在当前边长下是否不压缩
-                    bool bCrnLessThanLimit = nMaxSideLen > (uint)lod.Y ? false : true;
+                    bool bCrnLessThanLimit = nMaxSideLen <= (uint)lod.Y;
 
                     // 检测哪个大图需要保留
                     bool bKeepBiggestMipAsDDS = shouldKeepBiggestMipAsDDS(strDDS);
@@ -852,7 +851,7 @@ namespace SplitToHDDDS
             // === 这些目录下面一定不拆分
             foreach (string ddsFilterPath in m_RegexDDSFilterPaths)
             {
-                Regex r = new Regex(string.Format(@"{0}", ddsFilterPath), RegexOptions.IgnoreCase);
+                Regex r = new Regex(ddsFilterPath, RegexOptions.IgnoreCase);
                 if (r.IsMatch(pszDirectoryFullName + @"\"))
                 {
                     bRetValue = true;

@@ -149,7 +149,7 @@ namespace SplitToHDDDS
 						int id = Convert.ToInt32(columns[0]);
 						string s_id = columns[1];
 						string mapName = columns[2];
-						mapPathTable[mapName] = (s_id);
+						mapPathTable[mapName] = s_id;
 					}
 					strLine = reader.ReadLine();
 				}
