@@ -138,7 +138,7 @@ namespace SplitToHDDDS
 				"MainPlayer",
 				"Envprobes"
 			}; 
-			if (nBit <= 22)
+			if (nBit < g_szMacroNames.Length)
 				return g_szMacroNames[nBit];
 			return "(n/a)";
 		}

@@ -207,7 +207,7 @@ namespace SplitToHDDDS
 		{
 			LOG(threadIndex + ", " + strImage);
 
-			string strCrn = strImage.Substring(0, strImage.Length - 4) + ".crn";
+			string strCrn = strImage.Substring(0, strImage.Length - EXT_NAME.Length) + ".crn";
 
 			string strCrnExe = threadIndex.ToString() + @"\crunch_x64.exe";
 			string strArgument = string.Format("-quality {0} -file \"{1}\" -out \"{2}\"", CRN_QUALITY, strImage, strCrn);
