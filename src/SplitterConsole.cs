@@ -932,7 +932,7 @@ namespace SplitToHDDDS
         static private void _Check(int nRetCode, string strErr)
         {
             if (nRetCode != 1)
-                LOG(strErr);
+                throw new Exception(strErr);
         }
     }
 }

@@ -116,6 +116,21 @@ namespace SplitToHDDDS.Tests
         }
 
         [Fact]
+        public void DoDir_DoesNotRecordATextureThatFailedToConvert()
+        {
+            string strTex = Path.Combine(m_strTree, "data", "source", "item", "junk.dds");
+            Directory.CreateDirectory(Path.GetDirectoryName(strTex));
+            File.WriteAllText(strTex, "not a dds");
+
+            new SplitterConsole().DoDir(m_strCache, m_strTree, false, false);
+
+            string strRecordMd5, strFormat;
+            SplitterConsole.m_SQLiteManager.QueryFileMD5AndFormat(strTex, out strRecordMd5, out strFormat);
+            Assert.Equal("", strRecordMd5);
+            Assert.Contains("error DXTexGetDDSInfo:" + strTex, File.ReadAllText(@".\log.txt"));
+        }
+
+        [Fact]
         public void FileMD5_HashesAFileThatIsHeldOpenForReading()
         {
             File.WriteAllText("a.txt", "abc");
