@@ -26,6 +26,7 @@ namespace SplitToHDDDS
             catch(Exception ex)
             { 
                 Console.WriteLine(ex.Message);
+                throw;
             }
 	        return result;  
         } 

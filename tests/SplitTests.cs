@@ -131,13 +131,14 @@ namespace SplitToHDDDS.Tests
         }
 
         [Fact]
-        public void FileMD5_HashesAFileThatIsHeldOpenForReading()
+        public void FileMD5_HashesAFileThatIsHeldOpenForReadingAndFailsOnAMissingOne()
         {
             File.WriteAllText("a.txt", "abc");
             using (new FileStream("a.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 Assert.Equal("900150983cd24fb0d6963f7d28e17f72", FileHash.FileMD5("a.txt"));
             }
+            Assert.Throws<FileNotFoundException>(() => FileHash.FileMD5("missing.txt"));
         }
 
         [Fact]
