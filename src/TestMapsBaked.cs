@@ -144,7 +144,7 @@ namespace SplitToHDDDS
 				while (!string.IsNullOrEmpty(strLine))
 				{
 					string[] columns = strLine.Split(new char[] { '\t' });
-					if (columns.Length >= 2)
+					if (columns.Length >= 3)
 					{
 						int id = Convert.ToInt32(columns[0]);
 						string s_id = columns[1];

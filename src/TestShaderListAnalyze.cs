@@ -178,7 +178,7 @@ namespace SplitToHDDDS
 					while (!string.IsNullOrEmpty(strLine))
 					{
 						string[] columns = strLine.Split(new char[] { '\t' });
-						if (columns.Length >= 2)
+						if (columns.Length >= 5)
 						{
 							uint eMacro = Convert.ToUInt32(columns[0]);
 							uint dwDynamicMacroKey = Convert.ToUInt32(columns[1]);

@@ -21,6 +21,7 @@ namespace SplitToHDDDS.Tests
                 strTab += string.Format("{0}\tm{0}\t{1}\r\n", i, maps[i]);
                 Directory.CreateDirectory(string.Format(@"F:\J3_head\sword3-products\trunk\client\data\source\maps\m{0}\baked\", i));
             }
+            strTab += "99\tm99\r\n"; // a row without a map name: passed over
             File.WriteAllText(@"F:\J3_head\sword3-products\trunk\client\settings\MapList.tab", strTab, m_gb2312);
             string strBaked = @"F:\J3_head\sword3-products\trunk\client\data\source\maps\m2\baked\";
             MakeDds(Path.Combine(strBaked, "sub", "a.dds"), "DXT1", 4, 4, 1);
@@ -36,7 +37,7 @@ namespace SplitToHDDDS.Tests
         public void TestShaderListAnalyze_NamesStaticAndDynamicMacros()
         {
             File.WriteAllText(@"F:\J3_head\sword3-products\trunk\client\bin64\ShaderListUpload\ShaderList_md5.txt",
-                "eMacro\tdwDynamicMacroKey\teLightMode\tDefName\tmd5\r\n2\t5\t1\tTerrainDef\tabc\r\n0\t4194304\t0\tMeshDef\tdef\r\n", m_gb2312);
+                "eMacro\tdwDynamicMacroKey\teLightMode\tDefName\tmd5\r\n2\t5\t1\tTerrainDef\tabc\r\n7\t8\r\n0\t4194304\t0\tMeshDef\tdef\r\n", m_gb2312);
 
             Assert.True(TestShaderListAnalyze.DoShaderList());
 
