@@ -134,6 +134,7 @@ namespace SplitToHDDDS
                 strMd5 = "";
                 strFormat = "";
             }
+            dr.Close();
         }
 
         public string QueryFileOutFormat(string strFilePath)
@@ -151,6 +152,7 @@ namespace SplitToHDDDS
 			{
 				strFormat = dr["format"].ToString();
             }
+            dr.Close();
             return strFormat;
         }
     }

@@ -71,6 +71,13 @@ namespace SplitToHDDDS.Tests
             // unchanged since: skipped
             new SplitterConsole().DoDir(m_strCache, m_strTree, false, false);
             Assert.Contains("tex already processed: " + strTex, File.ReadAllText(@".\log.txt"));
+            // the record is not left locked: another program can write it
+            using (System.Data.SQLite.SQLiteConnection other = new System.Data.SQLite.SQLiteConnection(
+                "Data Source=" + System.AppDomain.CurrentDomain.BaseDirectory + "SplitToHDDDS.sqlite;Default Timeout=1"))
+            {
+                other.Open();
+                new System.Data.SQLite.SQLiteCommand("update filerecord set format=format", other).ExecuteNonQuery();
+            }
 
             // "don't use cache": split anew
             new SplitterConsole().DoDir(m_strCache, m_strTree, false, true);
