@@ -12,10 +12,12 @@ namespace SplitToHDDDS
             string result = string.Empty;  
 	        try
             { 
-                FileStream fileStreamEx = new FileStream(strFile, FileMode.Open, FileAccess.Read);
-                MD5CryptoServiceProvider mD5CryptoServiceProviderEx = new MD5CryptoServiceProvider();
-                byte[] bArray = mD5CryptoServiceProviderEx.ComputeHash(fileStreamEx);
-                fileStreamEx.Close();
+                byte[] bArray;
+                using (FileStream fileStreamEx = new FileStream(strFile, FileMode.Open, FileAccess.Read))
+                using (MD5CryptoServiceProvider mD5CryptoServiceProviderEx = new MD5CryptoServiceProvider())
+                {
+                    bArray = mD5CryptoServiceProviderEx.ComputeHash(fileStreamEx);
+                }
                 StringBuilder StringBuilderEx = new StringBuilder();
                 for (int intLoop = 0; intLoop < bArray.Length; intLoop++)
 		        {
