@@ -75,8 +75,7 @@ namespace SplitToHDDDS
         // Quick Getting Jpg And Tga From DDS
         public bool DoJpg(string strDDS, string strJPG, string strTGA)
         {        
-            DXTexSaveDDSToJpgAndAlpha(strDDS, strJPG, strTGA);
-            return true;
+            return DXTexSaveDDSToJpgAndAlpha(strDDS, strJPG, strTGA) == 1;
         }
 
         //

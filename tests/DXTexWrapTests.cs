@@ -10,7 +10,7 @@ namespace SplitToHDDDS.Tests
     public class DXTexWrapTests : WorkDir
     {
         [Fact]
-        public void DoJpg_WritesTheColourAsJpegAndTheAlphaAsTga()
+        public void DoJpg_WritesTheColourAsJpegAndTheAlphaAsTgaAndFailsOnAMissingDds()
         {
             MakeDds("a.dds", null, 8, 8, 1, new byte[] { 0, 0, 255, 0x80 });  // red, half transparent
 
@@ -26,6 +26,8 @@ namespace SplitToHDDDS.Tests
             byte[] tga = File.ReadAllBytes("a.tga");
             Assert.Equal(new byte[] { 3, 8, 0, 8, 0, 8 }, new[] { tga[2], tga[12], tga[13], tga[14], tga[15], tga[16] });
             Assert.Equal(Enumerable.Repeat((byte)0x80, 64), tga.Skip(18 + tga[0]).Take(64));
+
+            Assert.False(new SplitterConsole().DoJpg("missing.dds", "m.jpg", "m.tga"));
         }
 
         [Fact]
