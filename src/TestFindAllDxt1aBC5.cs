@@ -150,7 +150,7 @@ namespace SplitToHDDDS
             Process p = Process.Start(psi);
             p.WaitForExit();
             LOG("exit:" + p.ExitCode.ToString() + " " + exePath + " " + strArgument);
-            return true;
+            return p.ExitCode == 0;
         }
 
         static void LOG(string strErr)

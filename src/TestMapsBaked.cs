@@ -203,7 +203,7 @@ namespace SplitToHDDDS
 			p.WaitForExit();
 			LOG("exit:" + p.ExitCode.ToString() + " " + exePath + " " + strArgument);
 
-			return true;
+			return p.ExitCode == 0;
 		}
 
 		//------------------------------------------------------------------------
