@@ -47,8 +47,9 @@ namespace SplitToHDDDS
         public bool tabbleIsExist(string tableName)
         {
             bool result = false;
-            string sql = "select * from sqlite_master where [type]='table' and [name]='filerecord'"; 
+            string sql = "select * from sqlite_master where [type]='table' and [name]=@name"; 
             SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
+            command.Parameters.AddWithValue("@name", tableName);
             DataSet ds = new DataSet();
             new SQLiteDataAdapter(command).Fill(ds);
             

@@ -67,6 +67,7 @@ namespace SplitToHDDDS.Tests
             SplitterConsole.m_SQLiteManager.QueryFileMD5AndFormat(strTex, out strRecordMd5, out strFormat);
             Assert.Equal(FileHash.FileMD5(strTex), strRecordMd5);
             Assert.Equal("71", strFormat);
+            Assert.False(SplitterConsole.m_SQLiteManager.tabbleIsExist("other"));
 
             // unchanged since: skipped
             new SplitterConsole().DoDir(m_strCache, m_strTree, false, false);
